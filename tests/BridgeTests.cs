@@ -24,7 +24,8 @@ public sealed class BridgeProcess : IDisposable
         for (var i = 0; i < 100; i++)
         {
             try { if (Http.GetAsync("/ping").Result.IsSuccessStatusCode) return; }
-            catch (Exception) { Thread.Sleep(200); }
+            catch (Exception) { }
+            Thread.Sleep(200);
         }
         Dispose();
         throw new InvalidOperationException("the bridge did not answer /ping");
