@@ -22,6 +22,8 @@ await Bridge.RunAsync();
 static class Bridge
 {
     private const string PKCS11_DLL = @"C:\Windows\System32\CryptoIDA_pkcs11.dll";
+    // One request at a time loads, uses and finalises the module: a finalise would tear down another's session
+    private static readonly object Pkcs11Lock = new();
 
     public static async Task RunAsync()
     {
@@ -66,6 +68,8 @@ static class Bridge
                 res.Headers["Access-Control-Allow-Headers"] = "Content-Type";
             }
             if (req.HttpMethod == "OPTIONS") { res.StatusCode = 204; res.Close(); return; }
+            if (origin != "" && !IsAllowedOrigin(origin))
+            { await WriteJson(res, new { error = "ORIGIN_NOT_ALLOWED" }, 403); return; }
 
             var path = req.Url?.AbsolutePath.ToLower() ?? "/";
             Log(req.HttpMethod + " " + path);
@@ -215,6 +219,7 @@ static class Bridge
     static byte[] SignRawWithPkcs11(ulong slotId, byte[] keyId, byte[] hashBytes, string pin)
     {
         var factories = new Pkcs11InteropFactories();
+        lock (Pkcs11Lock)
         using (var lib = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, PKCS11_DLL, AppType.MultiThreaded))
         {
             var slot = lib.GetSlotList(SlotsType.WithTokenPresent).FirstOrDefault(s => s.SlotId == slotId)
@@ -256,6 +261,7 @@ static class Bridge
         try
         {
             var factories = new Pkcs11InteropFactories();
+            lock (Pkcs11Lock)
             using (var lib = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, PKCS11_DLL, AppType.MultiThreaded))
             {
                 foreach (var slot in lib.GetSlotList(SlotsType.WithTokenPresent))

@@ -82,6 +82,18 @@ public class BridgeTests(BridgeProcess bridge) : IClassFixture<BridgeProcess>
         Assert.False(Verifies(signature, Encoding.UTF8.GetBytes("another document"), cert));
     }
 
+    [Fact]
+    public async Task ConcurrentListingAndSigningAllSucceed()
+    {
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("document")));
+        var listings = Enumerable.Range(0, 20).Select(_ => Send(HttpMethod.Get, "/tokens")).ToArray();
+        var signings = Enumerable.Range(0, 20).Select(_ => Send(HttpMethod.Post, "/sign",
+            new Dictionary<string, string> { ["hash"] = hash, ["pin"] = "1234" })).ToArray();
+        await Task.WhenAll(listings.Concat(signings)).WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.All(listings, listing => Assert.Single(listing.Result.Item2.EnumerateArray()));
+        Assert.All(signings, signing => Assert.Equal(HttpStatusCode.OK, signing.Result.Item1));
+    }
+
     static bool Verifies(byte[] signature, byte[] document, X509Certificate cert)
     {
         var signer = new CmsSignedData(new CmsProcessableByteArray(document), signature).GetSignerInfos().GetSigners().Single();
@@ -116,6 +128,9 @@ public class BridgeTests(BridgeProcess bridge) : IClassFixture<BridgeProcess>
             Assert.Equal(allowed ? origin : null,
                 response.Headers.TryGetValues("Access-Control-Allow-Origin", out var values) ? values.Single() : null);
         }
+        var post = new HttpRequestMessage(HttpMethod.Post, "/sign") { Content = new StringContent("{\"hash\":\"00\",\"pin\":\"0000\"}") };
+        post.Headers.Add("Origin", "https://elsewhere.example");
+        Assert.Equal(HttpStatusCode.Forbidden, (await bridge.Http.SendAsync(post)).StatusCode);
         var (status, _) = await Send(HttpMethod.Get, "/nowhere");
         Assert.Equal(HttpStatusCode.NotFound, status);
     }
