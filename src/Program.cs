@@ -9,6 +9,8 @@ using Net.Pkcs11Interop.HighLevelAPI;
 using Net.Pkcs11Interop.Common;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Asn1.Nist;
+using PkcsObjectIdentifiers = Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
@@ -147,15 +149,15 @@ static class Bridge
             var msgDigest = new DerOctetString(hashBytes);
             var attrs = new Asn1EncodableVector();
             var ct = new Asn1EncodableVector();
-            ct.Add(new DerObjectIdentifier("1.2.840.113549.1.9.3"));
-            ct.Add(new DerSet(new DerObjectIdentifier("1.2.840.113549.1.7.1")));
+            ct.Add(CmsAttributes.ContentType);
+            ct.Add(new DerSet(CmsObjectIdentifiers.Data));
             attrs.Add(new DerSequence(ct));
             var st = new Asn1EncodableVector();
-            st.Add(new DerObjectIdentifier("1.2.840.113549.1.9.5"));
+            st.Add(CmsAttributes.SigningTime);
             st.Add(new DerSet(new DerUtcTime(DateTime.UtcNow)));
             attrs.Add(new DerSequence(st));
             var mt2 = new Asn1EncodableVector();
-            mt2.Add(new DerObjectIdentifier("1.2.840.113549.1.9.4"));
+            mt2.Add(CmsAttributes.MessageDigest);
             mt2.Add(new DerSet(msgDigest));
             attrs.Add(new DerSequence(mt2));
             var signedAttrs = new DerSet(attrs);
@@ -195,8 +197,8 @@ static class Bridge
     private static byte[] BuildPkcs7Cms(byte[] rawRsaSig, DerSet signedAttrs, byte[] certDer)
     {
         var cert = DotNetUtilities.FromX509Certificate(new X509Certificate2(certDer));
-        var sha256 = new AlgorithmIdentifier(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1"), DerNull.Instance);
-        var rsaSha256 = new AlgorithmIdentifier(new DerObjectIdentifier("1.2.840.113549.1.1.1"), DerNull.Instance);
+        var sha256 = new AlgorithmIdentifier(NistObjectIdentifiers.IdSha256, DerNull.Instance);
+        var rsaSha256 = new AlgorithmIdentifier(PkcsObjectIdentifiers.RsaEncryption, DerNull.Instance);
 
         var signerInfo = new SignerInfo(
             new SignerIdentifier(new IssuerAndSerialNumber(cert.IssuerDN, cert.SerialNumber)),
