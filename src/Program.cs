@@ -156,10 +156,10 @@ static class Bridge
             st.Add(CmsAttributes.SigningTime);
             st.Add(new DerSet(new DerUtcTime(DateTime.UtcNow)));
             attrs.Add(new DerSequence(st));
-            var mt2 = new Asn1EncodableVector();
-            mt2.Add(CmsAttributes.MessageDigest);
-            mt2.Add(new DerSet(msgDigest));
-            attrs.Add(new DerSequence(mt2));
+            var md = new Asn1EncodableVector();
+            md.Add(CmsAttributes.MessageDigest);
+            md.Add(new DerSet(msgDigest));
+            attrs.Add(new DerSequence(md));
             var signedAttrs = new DerSet(attrs);
             byte[] signedAttrsDer = signedAttrs.GetEncoded("DER"); // proper SET + universal tag
 
@@ -198,11 +198,11 @@ static class Bridge
     {
         var cert = DotNetUtilities.FromX509Certificate(new X509Certificate2(certDer));
         var sha256 = new AlgorithmIdentifier(NistObjectIdentifiers.IdSha256, DerNull.Instance);
-        var rsaSha256 = new AlgorithmIdentifier(PkcsObjectIdentifiers.RsaEncryption, DerNull.Instance);
+        var rsaEncryption = new AlgorithmIdentifier(PkcsObjectIdentifiers.RsaEncryption, DerNull.Instance);
 
         var signerInfo = new SignerInfo(
             new SignerIdentifier(new IssuerAndSerialNumber(cert.IssuerDN, cert.SerialNumber)),
-            sha256, signedAttrs, rsaSha256,
+            sha256, signedAttrs, rsaEncryption,
             new DerOctetString(rawRsaSig), null);
 
         var certs = new Asn1EncodableVector();
